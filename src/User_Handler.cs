@@ -13,6 +13,7 @@ namespace User_Functions
         public static void SilentRegen()
         {
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            object cmdecho = Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("CMDECHO");
             Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("CMDECHO", 0);
 
             try
@@ -21,7 +22,7 @@ namespace User_Functions
             }
             finally
             {
-                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("CMDECHO", 1);
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("CMDECHO", cmdecho);
             }
         }
 
@@ -211,6 +212,7 @@ namespace User_Functions
             pio.AllowZero = true;
             pio.AllowNegative = true;
             pio.DefaultValue = default_value;
+            pio.UseDefaultValue = true;
             PromptIntegerResult pir = ed.GetInteger(pio);
             if (pir.Status != PromptStatus.OK) return false;
             number = pir.Value;
@@ -368,9 +370,9 @@ namespace User_Functions
             HashSet<string> realOptions = new HashSet<string>();
             foreach (string option in options)
             {
-                // Options are shown as "index>name", for example "0>Yes" and "1>No", so that names
+                // Options are shown as "index-name", for example "0-Yes" and "1-No", so that names
                 // can be told apart. The prefix is stripped again after input.
-                realOptions.Add($"{counter++}>{option}");
+                realOptions.Add($"{counter++}-{option}");
             }
 
             var pko = new PromptKeywordOptions("\n" + msg);
@@ -388,9 +390,9 @@ namespace User_Functions
             if (result.Status != PromptStatus.OK) return false;
 
             outputKeyword = result.StringResult;
-            // Removes only the leading digits and ">" that were added above, giving back the
+            // Removes only the leading digits and "-" that were added above, giving back the
             // caller's original option text.
-            outputKeyword = Regex.Replace(outputKeyword, @"^\d+>", "");
+            outputKeyword = Regex.Replace(outputKeyword, @"^\d+-", "");
             return !string.IsNullOrWhiteSpace(outputKeyword);
         }
 

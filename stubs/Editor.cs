@@ -23,7 +23,10 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void Add(string name) => Add(name, name);
 
-        public void Add(string localName, string globalName) => names.Add((localName, globalName));
+        // A name holds only letters, digits and hyphens; the host refuses any other character.
+        public void Add(string localName, string globalName) =>
+            names.Add(new[] { localName, globalName }.All(name => name.All(c => char.IsLetterOrDigit(c) || c == '-'))
+                ? (localName, globalName) : throw new ArgumentException($"Invalid keyword \"{localName}\"."));
 
         // No keyword is a default here, so both forms read the same.
         public string GetDisplayString(bool withoutDefault) => string.Join("/", names.Select(n => n.Local));
@@ -103,6 +106,8 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptIntegerOptions(string message) : PromptNumericalOptions(message)
     {
         public int DefaultValue { get; set; }
+
+        public bool UseDefaultValue { get; set; }
     }
 
     public class PromptStringOptions(string message) : PromptOptions(message)
@@ -215,9 +220,9 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptDoubleResult GetDouble(PromptDoubleOptions options) =>
             Number(options, options.Message, Parse, value => new PromptDoubleResult { Status = PromptStatus.OK, Value = value });
 
-        // Shows the default value, but an empty reply does not take it.
+        // With UseDefaultValue, shows the default value, and an empty reply takes it.
         public PromptIntegerResult GetInteger(PromptIntegerOptions options) =>
-            Number(options, $"{options.Message} <{options.DefaultValue}>: ", reply => int.TryParse(reply, out int whole) ? whole : null,
+            Number(options, options.UseDefaultValue ? $"{options.Message} <{options.DefaultValue}>: " : options.Message, reply => int.TryParse(reply, out int whole) ? whole : null,
                 value => new PromptIntegerResult { Status = PromptStatus.OK, Value = (int)value });
 
         public PromptResult GetString(PromptStringOptions options) => Ask(options.Message, null, reply =>
@@ -231,7 +236,8 @@ namespace Autodesk.AutoCAD.EditorInput
             }, PromptStatus.OK);
 
         // Writes the message and reads replies until answer gives a result; null asks again. With options, a
-        // keyword ends the prompt with onKeyword, and an empty reply with None if allowed, else asks again.
+        // keyword ends the prompt with onKeyword, and an empty reply takes the default value where one is used,
+        // else ends with None if allowed, else asks again.
         T Ask<T>(string message, PromptOptions options, Func<string, T> answer, PromptStatus onKeyword = PromptStatus.Keyword)
             where T : PromptResult, new()
         {
@@ -240,6 +246,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 WriteMessage(message);
                 string reply = input.ReadLine()?.Trim();
                 if (reply == null) return new T { Status = PromptStatus.Cancel };
+                if (reply == "" && options is PromptIntegerOptions { UseDefaultValue: true } integer) reply = $"{integer.DefaultValue}";
                 T result = options == null ? answer(reply)
                     : options.Keywords.Match(reply) is string keyword ? new T { Status = onKeyword, StringResult = keyword }
                     : reply != "" ? answer(reply)

@@ -128,19 +128,22 @@ public class UserHandlerTests
     [Fact]
     public void NumberPromptsReadTypedNumbers()
     {
-        Open("2.5\n-1.5\n0\n");
+        var output = Open("2.5\n-1.5\n0\n\n");
         Assert.True(User_Handler.TryGetDouble(new PromptDoubleOptions("Size"), out double? number));
         Assert.Equal(2.5, number);
         Assert.True(User_Handler.TryGetDouble("Offset", out number));
         Assert.Equal(-1.5, number);
         Assert.True(User_Handler.TryGetInt("Count", out int? count, 7));
         Assert.Equal(0, count);
+        Assert.True(User_Handler.TryGetInt("Count", out count, 7));
+        Assert.Equal(7, count);
+        Assert.EndsWith("\nCount <7>: ", output.ToString());
     }
 
     [Fact]
     public void NumberPromptsFailOnEmptyRepliesAndText()
     {
-        Open("\nabc\n\n");
+        Open("\nabc\n");
         Assert.False(User_Handler.TryGetDouble("Offset", out double? number));
         Assert.Null(number);
         Assert.False(User_Handler.TryGetDouble("Offset", out number));
@@ -162,10 +165,10 @@ public class UserHandlerTests
     [Fact]
     public void TryGetKeywordsGivesTheChosenOptionWithoutItsIndex()
     {
-        var output = Open("1>no\n");
+        var output = Open("1-no\n");
         Assert.True(User_Handler.TryGetKeywords("Keep?", Kws("Yes", "No"), "Yes", out string answer));
         Assert.Equal("No", answer);
-        Assert.Equal("\nKeep? [0>Yes/1>No]: ", output.ToString());
+        Assert.Equal("\nKeep? [0-Yes/1-No]: ", output.ToString());
     }
 
     [Fact]
