@@ -43,7 +43,6 @@ namespace User_Functions
         /// </summary>
         public static bool TrySelectEntities(string userMessage, HashSet<string> kws, Action<string> kwHandler, out ObjectId[] ids)
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
             ids = null;
             PromptSelectionOptions pso = new PromptSelectionOptions();
@@ -225,7 +224,6 @@ namespace User_Functions
         /// </summary>
         public static bool TryGetEntity(string userMessage, HashSet<string> kws, Action<string> kwHandler, out ObjectId id)
         {
-            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
             id = ObjectId.Null;
             ObjectId[] ids;
