@@ -30,7 +30,7 @@ namespace User_Functions
 
         public void handlekw(string kw)
         {
-            User_Handler.WriteLine($"{kw}");
+            User_Handler.WriteLine(kw);
         }
     }
 }
